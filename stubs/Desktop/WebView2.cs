@@ -137,7 +137,8 @@ namespace Microsoft.Web.WebView2.Core
         void PostHotkey(int id)
         {
             var xplat = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
-            var post = xplat.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            var post = xplat.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+                .First(m => m.Name == "PostMessage" && m.GetParameters().Length == 4);
             var form = host.FindForm();
             post.Invoke(null, new object[] { form.Handle, Enum.ToObject(post.GetParameters()[1].ParameterType, 0x0312), (IntPtr)id, IntPtr.Zero });
         }
