@@ -96,6 +96,8 @@ namespace Desktop
                 if (real > 0) Array.Copy(data, sent, buffer, 0, real);
                 sent = due;
                 int length = silenceAfter ? n : real;
+                // Like WASAPI loopback, a device that plays nothing delivers nothing.
+                if (!silenceAfter && Array.TrueForAll(buffer, b => b == 0)) continue;
                 if (length > 0 && running) DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, length));
             }
             var stopped = new StoppedEventArgs();
