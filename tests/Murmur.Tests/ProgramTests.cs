@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Murmur.Tests
+{
+    /// <summary>Each program started as a user starts it, on the stand-ins, with a desk and a data folder of its own.</summary>
+    public class ProgramTests
+    {
+        static Process Start(string exe, string desk)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\"") { UseShellExecute = false };
+            info.EnvironmentVariables["MURMUR_DESK"] = desk;
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(desk, "data");
+            return Process.Start(info);
+        }
+
+        static string Desk()
+        {
+            var desk = Path.Combine(Sandbox.Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(desk, "data", "Murmur"));
+            return desk;
+        }
+
+        static string Read(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
+
+        [Fact]
+        public void TheWorkspaceDictatesInThePage()
+        {
+            var desk = Desk();
+            Sandbox.Speak("We agreed to send the price list on Monday.", Path.Combine(desk, "mic.wav"));
+            var pageIn = Path.Combine(desk, "page.in");
+            var pageOut = Path.Combine(desk, "page.out");
+            using (var workspace = Start("MurmurWindows.exe", desk))
+                try
+                {
+                    File.AppendAllText(pageIn, "{\"action\":\"status\"}\n");
+                    Assert.True(Sandbox.Until(() => Read(pageOut).Contains("\"murmur-native-status\""), 60));
+                    File.AppendAllText(pageIn, "{\"action\":\"startInApp\",\"language\":\"en-US\"}\n");
+                    Assert.True(Sandbox.Until(() => Read(pageOut).Contains("\"isFinal\":true"), 30));
+                    File.AppendAllText(pageIn, "{\"action\":\"stopInApp\"}\n");
+                    Assert.True(Sandbox.Until(() => Read(pageOut).Contains("{\"type\":\"end\"}"), 30));
+
+                    var events = File.ReadAllLines(pageOut).Where(l => l.Contains("murmur-native-speech")).ToList();
+                    Assert.Contains("{\"type\":\"start\"}", events.First());
+                    Assert.Contains(events, e => e.Contains("\"isFinal\":false"));
+                    Assert.Contains("{\"type\":\"end\"}", events.Last());
+                }
+                finally { workspace.Kill(); }
+        }
+
+        [Fact]
+        public void HoldingTheKeyTypesTheTidiedWordsIntoTheField()
+        {
+            var desk = Desk();
+            Sandbox.Run("sox", "-n -r 16000 -c 1 -b 16 \"" + Path.Combine(desk, "mic.wav") + "\" synth 3 sine 300 vol 0.3");
+            File.WriteAllText(Path.Combine(desk, "field.txt"), "");
+            using (var service = new FakeService(pointSettings: false))
+            {
+                service.Answer = (path, body) => path.EndsWith("murmur-stt") ? (200, "{\"text\":\"hello from the test\"}")
+                    : path.EndsWith("murmur-ai") ? (200, "{\"text\":\"\\\"Hello from the test.\\\"\"}")
+                    : (200, "{\"version\":\"0.0.0\"}");
+                File.WriteAllText(Path.Combine(desk, "data", "Murmur", "settings.json"),
+                    "{\"server\":\"" + service.Url.TrimEnd('/') + "\",\"token\":\"t-1\",\"email\":\"sam@example.com\",\"aiTidy\":true}");
+                using (var tray = Start("Murmur.exe", desk))
+                    try
+                    {
+                        var keys = Path.Combine(desk, "keys");
+                        Assert.True(Sandbox.Until(() => Read(Path.Combine(desk, "data", "Murmur", "murmur.log")).Contains("started"), 60));
+                        System.Threading.Thread.Sleep(1500);
+                        File.AppendAllText(keys, "down 0xA3\n");
+                        System.Threading.Thread.Sleep(1500);
+                        File.AppendAllText(keys, "up 0xA3\n");
+                        Assert.True(Sandbox.Until(() => Read(Path.Combine(desk, "field.txt")).Length > 0, 30));
+                        Assert.Equal("Hello from the test.", Read(Path.Combine(desk, "field.txt")));
+                        Assert.Contains(service.Asked, a => a.Path == "/api/murmur-ai" && a.Authorization == "Bearer t-1");
+                    }
+                    finally { tray.Kill(); }
+            }
+        }
+    }
+}
