@@ -326,6 +326,7 @@ namespace Murmur {
       // lock that button with the rest.
       foreach (Control c in tools.Controls)
         if (c != writeUp && c.Text != "Delete" && c.Text != "Rename") c.Enabled = ready && !busy;
+        else if (c != writeUp) c.Enabled = !busy;
       writeUp.Enabled = !busy && m.Status != "recording" && m.Status != "transcribing";
       // A meeting with no style counts as "auto". If that is not offered, the first style is
       // shown, or nothing when there are none.
