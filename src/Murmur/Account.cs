@@ -64,17 +64,10 @@ internal static class Account
     {
         var req = await Request(name);
         req.Content = new StringContent(Json.Serialize(body), Encoding.UTF8, "application/json");
-        HttpResponseMessage resp;
-        try { resp = await Api.Http.SendAsync(req); }
-        catch (Exception e)
-        {
-            Log.Write("sign-in: " + e.Message);
-            throw new FriendlyException("Murmur could not reach its service. Please check your internet and try again.");
-        }
-        var text = await resp.Content.ReadAsStringAsync();
+        var (status, text) = await Api.Send(Api.Http, req, "sign-in");
         var j = Api.ParseObject(text);
-        if (resp.IsSuccessStatusCode) return j;
-        throw Refusal((int)resp.StatusCode, text)
-              ?? new FriendlyException(Api.Str(j, "message") ?? "That didn't work (error " + (int)resp.StatusCode + "). Please try again.", (int)resp.StatusCode, Api.Str(j, "error"));
+        if (status == 200) return j;
+        throw Refusal(status, text)
+              ?? new FriendlyException(Api.Str(j, "message") ?? "That didn't work (error " + status + "). Please try again.", status, Api.Str(j, "error"));
     }
 }

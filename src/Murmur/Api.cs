@@ -44,33 +44,38 @@ internal static class Api
             Encoding.UTF8, "application/json");
         using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(seconds)))
         {
-            string text;
-            int code;
-            try
-            {
-                var resp = await Http.SendAsync(req, cts.Token);
-                text = await resp.Content.ReadAsStringAsync();
-                code = (int)resp.StatusCode;
-            }
+            try { return Reply(await Send(Http, req, "ai", cts.Token), "ai", "The AI"); }
             catch (OperationCanceledException)
             {
                 Log.Write("ai: no answer in " + seconds + " s");
                 throw new FriendlyException("The AI took too long to answer. Please try again.");
             }
-            catch (Exception e)
-            {
-                Log.Write("ai: " + e.Message);
-                throw new FriendlyException("Murmur could not reach its service. Please check your internet and try again.");
-            }
-            var refusal = Account.Refusal(code, text);
-            if (refusal != null) throw refusal;
-            if (code != 200)
-            {
-                Log.Write("ai " + code + ": " + text.Substring(0, Math.Min(300, text.Length)));
-                throw new FriendlyException("The AI had a problem (error " + code + "). Please try again.");
-            }
-            return Str(ParseObject(text), "text") ?? "";
         }
+    }
+
+    /// <summary>The status and text of the reply; a failed connection is a message to check the internet.</summary>
+    internal static async Task<(int, string)> Send(HttpClient http, HttpRequestMessage req, string what, CancellationToken token = default)
+    {
+        try
+        {
+            var resp = await http.SendAsync(req, token);
+            return ((int)resp.StatusCode, await resp.Content.ReadAsStringAsync());
+        }
+        catch (Exception e) when (!(e is OperationCanceledException && token.IsCancellationRequested))
+        {
+            Log.Write(what + ": " + e.Message);
+            throw new FriendlyException("Murmur could not reach its service. Please check your internet and try again.");
+        }
+    }
+
+    /// <summary>The reply's text; the service's refusal, or a message with the error's number, for any other status.</summary>
+    static string Reply((int Code, string Text) reply, string what, string who)
+    {
+        var refusal = Account.Refusal(reply.Code, reply.Text);
+        if (refusal != null) throw refusal;
+        if (reply.Code == 200) return Str(ParseObject(reply.Text), "text") ?? "";
+        Log.Write(what + " " + reply.Code + ": " + reply.Text.Substring(0, Math.Min(300, reply.Text.Length)));
+        throw new FriendlyException(who + " had a problem (error " + reply.Code + "). Please try again.");
     }
 
     /// <summary>The words of one dictation: raw 16 kHz mono 16-bit PCM, in the same form as a meeting's upload.</summary>
@@ -93,23 +98,7 @@ internal static class Api
         var req = await Account.Request("murmur-stt");
         req.Content = new ByteArrayContent(body.ToArray());
         req.Content.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data; boundary=" + boundary);
-        HttpResponseMessage resp;
-        try { resp = await LongHttp.SendAsync(req); }
-        catch (Exception e)
-        {
-            Log.Write("stt: " + e.Message);
-            throw new FriendlyException("Murmur could not reach its service. Please check your internet and try again.");
-        }
-        var text = await resp.Content.ReadAsStringAsync();
-        var code = (int)resp.StatusCode;
-        var refusal = Account.Refusal(code, text);
-        if (refusal != null) throw refusal;
-        if (code != 200)
-        {
-            Log.Write("stt " + code + ": " + text.Substring(0, Math.Min(300, text.Length)));
-            throw new FriendlyException("The speech service had a problem (error " + code + "). Please try again.");
-        }
-        return Str(ParseObject(text), "text") ?? "";
+        return Reply(await Send(LongHttp, req, "stt"), "stt", "The speech service");
     }
 
     /// <summary>The AI tidy: punctuation and clear sentences, with what was said left as it was.</summary>
