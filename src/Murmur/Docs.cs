@@ -17,7 +17,11 @@ internal static class Docs
     {
         var body = html;
         int b = body.IndexOf("<body", StringComparison.OrdinalIgnoreCase), e = body.LastIndexOf("</body>", StringComparison.OrdinalIgnoreCase);
-        if (b >= 0 && e > b) body = body.Substring(body.IndexOf('>', b) + 1, e - body.IndexOf('>', b) - 1);
+        if (b >= 0 && e > b)
+        {
+            int open = body.IndexOf('>', b) + 1;
+            body = body.Substring(open, e - open);
+        }
         var page = "<html><body><!--StartFragment-->" + body + "<!--EndFragment--></body></html>";
         const string header = "Version:0.9\r\nStartHTML:{0:0000000000}\r\nEndHTML:{1:0000000000}\r\nStartFragment:{2:0000000000}\r\nEndFragment:{3:0000000000}\r\n";
         int headerLength = string.Format(header, 0, 0, 0, 0).Length;

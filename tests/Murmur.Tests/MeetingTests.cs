@@ -207,6 +207,20 @@ namespace Murmur.Tests
         }
 
         [Fact]
+        public void CopiedNotesCarryTheirHtmlFragmentByItsByteOffsets()
+        {
+            Docs.CopyHtml("<html><body style=\"x\"><p>Café & tea</p></body></html>", "Café\ntea");
+            var data = (string)System.Windows.Forms.Clipboard.GetData(System.Windows.Forms.DataFormats.Html);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(data);
+            int Offset(string name) => int.Parse(System.Text.RegularExpressions.Regex.Match(data, name + ":(\\d+)").Groups[1].Value);
+            string Between(int a, int b) => System.Text.Encoding.UTF8.GetString(bytes, a, b - a);
+            Assert.Equal("<p>Café & tea</p>", Between(Offset("StartFragment"), Offset("EndFragment")));
+            Assert.StartsWith("<html>", Between(Offset("StartHTML"), Offset("EndHTML")));
+            Assert.Equal(bytes.Length, Offset("EndHTML"));
+            Assert.Equal("Café" + Environment.NewLine + "tea", System.Windows.Forms.Clipboard.GetText());
+        }
+
+        [Fact]
         public async Task AHandoverPutsEachPersonsItemsTogetherAndMeLast()
         {
             using (var service = new FakeService())

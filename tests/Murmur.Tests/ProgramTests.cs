@@ -76,6 +76,13 @@ namespace Murmur.Tests
                         Assert.True(Sandbox.Until(() => Read(Path.Combine(desk, "field.txt")).Length > 0, 30));
                         Assert.Equal("Hello from the test.", Read(Path.Combine(desk, "field.txt")));
                         Assert.Contains(service.Asked, a => a.Path == "/api/murmur-ai" && a.Authorization == "Bearer t-1");
+
+                        // The service no longer knows the token: the tray signs out.
+                        service.Answer = (path, body) => (401, "{\"error\":\"signed-out\",\"message\":\"Please sign in.\"}");
+                        File.AppendAllText(keys, "down 0xA3\n");
+                        System.Threading.Thread.Sleep(1500);
+                        File.AppendAllText(keys, "up 0xA3\n");
+                        Assert.True(Sandbox.Until(() => Read(Path.Combine(desk, "data", "Murmur", "settings.json")).Contains("\"token\":\"\""), 30));
                     }
                     finally { tray.Kill(); }
             }
