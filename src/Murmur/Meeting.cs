@@ -132,16 +132,12 @@ internal sealed class MeetingEvent
     public string Title, Date, Time = "", Note = "";
     public int Minutes = 60;
 
-    DateTime? Start
-    {
-        get
-        {
-            if (!DateTime.TryParseExact(Date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) return null;
-            return DateTime.TryParseExact(Time ?? "", "HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? d + t.TimeOfDay : d;
-        }
-    }
+    /// <summary>The time of day, or null for all day.</summary>
+    TimeSpan? At => DateTime.TryParseExact(Time ?? "", "HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t.TimeOfDay : (TimeSpan?)null;
 
-    bool AllDay => string.IsNullOrEmpty(Time) || !DateTime.TryParseExact(Time, "HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
+    DateTime? Start => DateTime.TryParseExact(Date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d + (At ?? TimeSpan.Zero) : (DateTime?)null;
+
+    bool AllDay => At == null;
 
     [ScriptIgnore]
     public string When => Start is DateTime s ? s.ToString(AllDay ? "ddd d MMM yyyy" : "ddd d MMM yyyy, HH:mm", GB) : Date;
