@@ -199,7 +199,7 @@ namespace Murmur
                 hud.Say("Murmur can't find a microphone. Plug one in, then try again.", 6);
 
             if (!Account.IsSignedIn) ShowSignIn();
-            else hud.Say("Murmur is ready. " + HintText, 4);
+            else if (Recorder.HasMicrophone) hud.Say("Murmur is ready. " + HintText, 4);
         }
 
         /// <summary>
