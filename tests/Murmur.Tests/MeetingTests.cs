@@ -153,6 +153,68 @@ namespace Murmur.Tests
             Assert.Equal(m.NotesText(true), Account.Json.Deserialize<Meeting>(json).NotesText(true));
         }
 
+        static (int, string) Reply(string text) => (200, Account.Json.Serialize(new { text }));
+
+        [Fact]
+        public async Task AnEmailIsDraftedUnderTheSubjectTheReplyGives()
+        {
+            using (var service = new FakeService())
+            {
+                var m = Written();
+                var e = new MeetingEmail { To = "Alex", About = "the contract" };
+                service.Answer = (path, body) => Reply("Subject: The contract\nHi Alex,\n\nHere it is.");
+                await MeetingAI.Draft(e, m);
+                Assert.Equal("The contract", e.Subject);
+                Assert.Equal("Hi Alex,\n\nHere it is.", e.Draft);
+                Assert.Contains("Twelve pounds.", service.Json("/api/murmur-ai", "input"));
+
+                // Without a subject line the meeting's name stands in.
+                service.Answer = (path, body) => Reply("Hi Alex.");
+                await MeetingAI.Draft(e, m);
+                Assert.Equal(("Price call", "Hi Alex."), (e.Subject, e.Draft));
+            }
+        }
+
+        [Fact]
+        public async Task AQuestionAboutAMeetingCarriesTheEarlierTurns()
+        {
+            using (var service = new FakeService())
+            {
+                var m = Written();
+                service.Answer = (path, body) => Reply("Twelve pounds.");
+                var answer = await MeetingAI.Ask(m, "What was the price?");
+                Assert.Equal("Twelve pounds.", answer);
+                m.Chat.Add(new ChatTurn { Question = "What was the price?", Answer = answer });
+
+                await MeetingAI.Ask(m, "Who agreed?");
+                var input = service.Json("/api/murmur-ai", "input");
+                Assert.Contains("[1:02:05] Speaker 2: Twelve pounds.", input);
+                Assert.Contains("EARLIER QUESTION: What was the price?\nYOUR ANSWER: Twelve pounds.", input);
+                Assert.EndsWith("NEW QUESTION OR REQUEST: Who agreed?", input);
+            }
+        }
+
+        [Fact]
+        public async Task AskingAllMeetingsSendsEachOneWithATranscript()
+        {
+            using (var service = new FakeService())
+            {
+                foreach (var old in MeetingsStore.All.ToList()) MeetingsStore.Delete(old);
+                MeetingsStore.Save(new Meeting { Title = "Not written up" });
+                Assert.Equal("There are no written-up meetings yet.", await MeetingAI.AskAll("What was the price?"));
+                Assert.Empty(service.Asked);
+
+                MeetingsStore.Save(Written());
+                service.Answer = (path, body) => Reply("Twelve pounds, in Price call.");
+                Assert.Equal("Twelve pounds, in Price call.", await MeetingAI.AskAll("What was the price?"));
+                var input = service.Json("/api/murmur-ai", "input");
+                Assert.StartsWith("QUESTION: What was the price?", input);
+                Assert.Contains("=== MEETING 1: Price call, Monday 14 December 2026, 09:05 ===", input);
+                Assert.Contains("[1:02:05] Speaker 2: Twelve pounds.", input);
+                Assert.DoesNotContain("Not written up", input);
+            }
+        }
+
         [Fact]
         public void ADateOpensANewCalendarEvent()
         {

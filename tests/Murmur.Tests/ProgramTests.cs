@@ -52,6 +52,60 @@ namespace Murmur.Tests
         }
 
         [Fact]
+        public void TheWorkspaceTypesIntoAnotherProgramAndOpensVoiceTyping()
+        {
+            var desk = Desk();
+            Sandbox.Speak("We agreed to send the price list on Monday.", Path.Combine(desk, "mic.wav"));
+            var field = Path.Combine(desk, "field.txt");
+            File.WriteAllText(field, "");
+            var pageIn = Path.Combine(desk, "page.in");
+            var pageOut = Path.Combine(desk, "page.out");
+            Sandbox.Run("sh", "-c \"printf kept | xsel -b -i\"");
+            using (var workspace = Start("MurmurWindows.exe", desk))
+                try
+                {
+                    File.AppendAllText(pageIn, "{\"action\":\"requestAccessibility\"}\n"
+                        + "{\"action\":\"configure\",\"language\":\"en-US\",\"mode\":\"clean\",\"dictionary\":[{\"from\":\"agreed\",\"to\":\"settled\"}]}\n");
+                    Assert.True(Sandbox.Until(() => Read(pageOut).Contains("\"insertionEnabled\":true"), 60));
+                    File.AppendAllText(pageIn, "hotkey 3101\n");
+                    System.Threading.Thread.Sleep(5000);
+                    File.AppendAllText(pageIn, "hotkey 3101\n");
+                    Assert.True(Sandbox.Until(() => Read(field).Length > 0, 30));
+
+                    // Formatted by the page's murmurFormat: the dictionary, a capital and a full stop.
+                    var typed = Read(field);
+                    Assert.StartsWith("We settled ", typed);
+                    Assert.EndsWith(".", typed);
+                    Assert.Contains("\"murmur-native-captured\",\"detail\":{\"text\":\"" + typed + "\"", Read(pageOut));
+                    Assert.True(Sandbox.Until(() => Sandbox.Run("xsel", "-b -o") == "kept", 10));
+
+                    File.AppendAllText(pageIn, "{\"action\":\"windowsVoiceTyping\"}\n");
+                    Assert.True(Sandbox.Until(() => Read(Path.Combine(desk, "input.log")).Contains("0x5B+0x48"), 30));
+                }
+                finally { workspace.Kill(); }
+        }
+
+        [Fact]
+        public void TappingTheKeyReadsTheSelectionAloud()
+        {
+            var desk = Desk();
+            File.WriteAllText(Path.Combine(desk, "selection.txt"), "The price list goes out on Monday.");
+            File.WriteAllText(Path.Combine(desk, "data", "Murmur", "settings.json"), "{\"holdKey\":\"f8\"}");
+            Sandbox.Run("sh", "-c \"printf kept | xsel -b -i\"");
+            using (var tray = Start("Murmur.exe", desk))
+                try
+                {
+                    Assert.True(Sandbox.Until(() => Read(Path.Combine(desk, "data", "Murmur", "murmur.log")).Contains("started"), 60));
+                    System.Threading.Thread.Sleep(1500);
+                    File.AppendAllText(Path.Combine(desk, "keys"), "down 0x77\nup 0x77\n");
+                    var spoken = Path.Combine(desk, "spoken");
+                    Assert.True(Sandbox.Until(() => Directory.Exists(spoken) && Directory.GetFiles(spoken, "*.wav").Length > 0, 30));
+                    Assert.Equal("kept", Sandbox.Run("xsel", "-b -o"));
+                }
+                finally { tray.Kill(); }
+        }
+
+        [Fact]
         public void HoldingTheKeyTypesTheTidiedWordsIntoTheField()
         {
             var desk = Desk();
