@@ -111,9 +111,9 @@ namespace Murmur
                         {
                             m.Status = "stopped";
                             // Duration is recomputed from the parts on disk, and the write stops
-                            // the next load from recovering it again.
+                            // the next load from recovering it again. A failed write still lists it.
                             m.Seconds = AudioSeconds(m.Id);
-                            Write(m);
+                            try { Write(m); } catch (Exception e) { Log.Write("meeting save: " + e.Message); }
                         }
                         found.Add(m);
                     }
@@ -148,7 +148,8 @@ namespace Murmur
         {
             foreach (var p in AudioParts(m.Id)) try { File.Delete(p); } catch { }
             try { File.Delete(CallFile(m.Id)); } catch { }
-            m.HasAudio = false;
+            // Audio that could not be deleted is still there, so it stays counted.
+            m.HasAudio = AudioParts(m.Id).Count > 0 || File.Exists(CallFile(m.Id));
             Save(m);
         }
 
