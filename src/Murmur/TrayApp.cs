@@ -24,6 +24,8 @@ namespace Murmur
         private readonly ToolStripMenuItem tapRead, readIntoMenu, typeInMenu;
         private Updates.Available latest;
         private bool updateShown;
+        // The tray shows one balloon at a time, and only the update's opens its link.
+        private bool updateBalloon;
 
         private Recorder recorder;
         private bool busy;
@@ -192,7 +194,7 @@ namespace Murmur
             // Clicking the update balloon opens the download.
             tray.BalloonTipClicked += (s, e) =>
             {
-                if (latest != null) SignInForm.Open(latest.Url);
+                if (latest != null && updateBalloon) SignInForm.Open(latest.Url);
             };
 
             if (!Recorder.HasMicrophone)
@@ -220,6 +222,7 @@ namespace Murmur
             if (updateShown) return;
             updateShown = true;
 
+            updateBalloon = true;
             tray.ShowBalloonTip(8000, "A new Murmur is ready",
                 "Click here to download version " + found.Version + ", then open it to update.",
                 ToolTipIcon.Info);
@@ -458,8 +461,11 @@ namespace Murmur
             await MeetingAI.WriteUp(m);
 
             if (m.Status == "ready" && m.Error == null)
+            {
+                updateBalloon = false;
                 tray.ShowBalloonTip(6000, "Meeting notes are ready",
                     m.DisplayTitle, ToolTipIcon.Info);
+            }
         }
 
         private string HintText => "Hold " + Settings.HoldKey.Label + ", speak, then let go.";
@@ -502,6 +508,7 @@ namespace Murmur
                 if (done)
                 {
                     hud.Say("You're in. " + HintText, 5);
+                    updateBalloon = false;
                     tray.ShowBalloonTip(6000, "Murmur is ready", HintText + " Murmur lives here, by the clock.", ToolTipIcon.Info);
                 }
             };
