@@ -510,6 +510,8 @@ namespace Murmur {
         ShowText("Answer", q.Trim() + "\n\n" + answer, null);
       };
       wait.ShowDialog(this);
+      // A closed dialog is hidden, not disposed.
+      wait.Dispose();
     }
 
     void Rename() {
