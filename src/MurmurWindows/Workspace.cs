@@ -101,10 +101,10 @@ namespace MurmurWindows
             hidePill.Tick += (s, e) => { hidePill.Stop(); pill.Hide(); };
             Shown += async (s, e) => await Initialize();
             FormClosing += (s, e) => {
-                // Closing the window only hides it to the tray unless Quit was chosen. A dictation
-                // started inside the workspace is stopped, while one aimed at another program
-                // keeps running.
-                if (!quitting) { e.Cancel = true; if (!external) Stop(); Hide(); return; }
+                // Closing the window only hides it to the tray unless Quit was chosen or Windows is
+                // ending the session. A dictation started inside the workspace is stopped, while
+                // one aimed at another program keeps running.
+                if (!quitting && e.CloseReason != CloseReason.WindowsShutDown) { e.Cancel = true; if (!external) Stop(); Hide(); return; }
                 Cancel();
                 Native.UnregisterHotKey(Handle, HotkeyId);
                 tray.Dispose();
@@ -479,6 +479,8 @@ namespace MurmurWindows
 
         private bool Insert(string text)
         {
+            // The user's clipboard while the text stands in for it, put back if anything fails.
+            DataObject replaced = null;
             try
             {
                 // Paste only when the same top-level window is still in front and the field
@@ -497,6 +499,7 @@ namespace MurmurWindows
                 // read is skipped so the rest can still be restored.
                 if (original != null) foreach (string format in original.GetFormats(false)) { try { backup.SetData(format, original.GetData(format, false)); } catch { } }
                 Clipboard.SetText(text);
+                replaced = backup;
                 // This sequence number marks the clipboard state right after our text is placed on
                 // it. The restore timer only puts the backup back if nothing else has written to
                 // the clipboard since then.
@@ -513,7 +516,7 @@ namespace MurmurWindows
                 restore.Start();
                 return pasted;
             }
-            catch { return false; }
+            catch { if (replaced != null) try { Clipboard.SetDataObject(replaced, true); } catch { } return false; }
         }
 
         private void OnUi(Action action)

@@ -108,5 +108,22 @@ namespace Murmur.Tests
             Assert.Equal(32768, Recorder.Peak(Samples(5, short.MinValue, 7)));
             Assert.Equal(0, Recorder.Peak(new byte[1]));
         }
+
+        [Fact]
+        public void ClosingTheWorkspaceHidesItUnlessWindowsIsEndingTheSession()
+        {
+            var closing = typeof(System.Windows.Forms.Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            using (var workspace = (System.Windows.Forms.Form)Activator.CreateInstance(Type.GetType("MurmurWindows.Workspace, MurmurWindows"), true))
+            {
+                bool Closes(System.Windows.Forms.CloseReason reason)
+                {
+                    var e = new System.Windows.Forms.FormClosingEventArgs(reason, false);
+                    closing.Invoke(workspace, new object[] { e });
+                    return !e.Cancel;
+                }
+                Assert.False(Closes(System.Windows.Forms.CloseReason.UserClosing));
+                Assert.True(Closes(System.Windows.Forms.CloseReason.WindowsShutDown));
+            }
+        }
     }
 }
