@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -212,6 +213,44 @@ namespace Murmur.Tests
                 Assert.Contains("=== MEETING 1: Price call, Monday 14 December 2026, 09:05 ===", input);
                 Assert.Contains("[1:02:05] Speaker 2: Twelve pounds.", input);
                 Assert.DoesNotContain("Not written up", input);
+            }
+        }
+
+        /// <summary>Runs the window's awaits on the test's own thread, whenever the test pumps them.</summary>
+        sealed class Pumped : SynchronizationContext
+        {
+            readonly System.Collections.Concurrent.ConcurrentQueue<Action> work = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+            public override void Post(SendOrPostCallback d, object state) => work.Enqueue(() => d(state));
+            public void Pump() { while (work.TryDequeue(out var next)) next(); }
+        }
+
+        [Fact]
+        public void RedoNotesInTheWindowWritesThemAgainAndLeavesRenameAndDeleteUsable()
+        {
+            using (var service = new FakeService())
+            {
+                service.Answer = (path, body) => Reply("{\"summary\":\"Twelve pounds agreed.\"}");
+                var m = Written();
+                m.Status = "ready";
+                MeetingsStore.Save(m);
+                using (var form = new MeetingsForm(() => Task.CompletedTask, text => { }))
+                {
+                    form.Show();
+                    form.Reload(m.Id);
+                    IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) => c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(x => All(x).Prepend(x));
+                    System.Windows.Forms.Button Find(string text) => All(form).OfType<System.Windows.Forms.Button>().Single(b => b.Text == text);
+                    var before = SynchronizationContext.Current;
+                    var pumped = new Pumped();
+                    SynchronizationContext.SetSynchronizationContext(pumped);
+                    try
+                    {
+                        Find("Redo notes").PerformClick();
+                        Assert.True(Sandbox.Until(() => { pumped.Pump(); return Find("Redo notes").Enabled; }, 30));
+                    }
+                    finally { SynchronizationContext.SetSynchronizationContext(before); }
+                    Assert.Equal("Twelve pounds agreed.", MeetingsStore.Get(m.Id).Summary);
+                    Assert.True(Find("Rename").Enabled && Find("Delete").Enabled);
+                }
             }
         }
 
