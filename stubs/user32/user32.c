@@ -3,8 +3,9 @@
    - keys: lines "down 0xA3" / "up 0xA3" appended by a run. GetAsyncKeyState reads the new ones and
      hands each to the low-level keyboard hook, on the calling thread.
    - SendInput: Ctrl+C copies selection.txt to the clipboard (xsel), Ctrl+V appends the clipboard to
-     field.txt in the background (so the caller's thread stays free to serve the clipboard), and
-     any other keys are written to input.log.
+     field.txt in the background a moment later, as the program in front reads it once the caller
+     is back in its message loop (so the caller's thread has sent its new clipboard owner to the X
+     server and stays free to serve the clipboard), and any other keys are written to input.log.
    - The window in front always belongs to another program; hotkeys always register. */
 #include <stdint.h>
 #include <stdio.h>
@@ -87,7 +88,7 @@ uint32_t SendInput(uint32_t count, const Input *inputs, int size)
         {
             if (desk("field.txt", path, sizeof path))
             {
-                snprintf(command, sizeof command, "(xsel -b -o >> '%s') &", path);
+                snprintf(command, sizeof command, "(sleep 0.2; xsel -b -o >> '%s') &", path);
                 system(command);
             }
         }
