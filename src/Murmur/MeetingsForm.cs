@@ -81,7 +81,7 @@ namespace Murmur {
       // A ListBox item can be at most 255 pixels high; a larger value throws.
       list.ItemHeight = Math.Min(255, Bold.Height + Small.Height + 20);
       list.DrawItem += DrawItem;
-      list.SelectedIndexChanged += (s, e) => Show2();
+      list.SelectedIndexChanged += (s, e) => ShowMeeting();
       var pad = new Panel { Dock = DockStyle.Top, Height = 10 };
       // Added in reverse of how they stack: record docks first at the top, then gap, askAll and
       // pad, and list fills the rest.
@@ -124,7 +124,7 @@ namespace Murmur {
       langBox.DropDownStyle = ComboBoxStyle.DropDownList;
       langBox.Width = 110;
       // Here Item2 is the id passed to MakeHandover, and "English" is the fallback.
-      foreach (var l in Languages) langBox.Items.Add(new Choice(l.Item2, l.Item1));
+      foreach (var l in HandoverLanguages) langBox.Items.Add(new Choice(l.Item2, l.Item1));
       langBox.SelectedIndex = 0;                                 // English
       handover.Text = "Handover email";
       handover.AutoSize = true;
@@ -160,10 +160,9 @@ namespace Murmur {
       var transBar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 44 };
       transLang.DropDownStyle = ComboBoxStyle.DropDownList;
       transLang.Width = 130;
-      // Qualified because inside this form the name Languages means the handover list below. Here
-      // Item1 is the id, a code with "en" as the fallback, and Item2 the label, the reverse of
+      // Here Item1 is the id, a code with "en" as the fallback, and Item2 the label, the reverse of
       // langBox.
-      foreach (var l in Murmur.Languages.All) transLang.Items.Add(new Choice(l.Item1, l.Item2));
+      foreach (var l in Languages.All) transLang.Items.Add(new Choice(l.Item1, l.Item2));
       transLang.SelectedIndex = 0;
       transBar.Controls.Add(Button("Translate into", async (s, e) => {
         var m = Current;
@@ -275,7 +274,7 @@ namespace Murmur {
       right.Visible = list.Items.Count > 0;
       // Called directly so the details redraw from the rebuilt items even when no selection event
       // follows.
-      Show2();
+      ShowMeeting();
     }
 
     static string StatusText(Meeting m) {
@@ -297,15 +296,15 @@ namespace Murmur {
       TextRenderer.DrawText(e.Graphics, m.DisplayTitle, Bold, r, Color.FromArgb(26, 20, 82),
           TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
       // en-GB keeps the day before the month whatever the machine's culture.
-      var sub2 = m.CreatedAt.ToString("ddd d MMM, HH:mm", GB) + "  ·  " + Meeting.Clock(m.Seconds) +
-                 (StatusText(m).Length > 0 ? "  ·  " + StatusText(m) : "");
-      TextRenderer.DrawText(e.Graphics, sub2, Small,
+      var details = m.CreatedAt.ToString("ddd d MMM, HH:mm", GB) + "  ·  " + Meeting.Clock(m.Seconds) +
+                    (StatusText(m).Length > 0 ? "  ·  " + StatusText(m) : "");
+      TextRenderer.DrawText(e.Graphics, details, Small,
           new Rectangle(r.X, r.Bottom + 2, r.Width, Small.Height + 2),
           m.Status == "ready" ? Color.DimGray : Color.Firebrick,
           TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
 
-    void Show2() {
+    void ShowMeeting() {
       var m = Current;
       if (m == null) return;
       title.Text = m.DisplayTitle;
@@ -403,21 +402,21 @@ namespace Murmur {
     }
 
     static string NotesHtml(Meeting m) {
-      var sb = "<p><b style=\"font-size:18px\">" + ev(m.DisplayTitle) + "</b><br>"
-               + ev(m.CreatedAt.ToString("d MMMM yyyy, HH:mm", GB)) + "</p>";
+      var html = "<p><b style=\"font-size:18px\">" + Esc(m.DisplayTitle) + "</b><br>"
+                 + Esc(m.CreatedAt.ToString("d MMMM yyyy, HH:mm", GB)) + "</p>";
       foreach (var sec in m.Sections(true)) {
-        sb += "<p style=\"margin:16px 0 4px 0\"><b>" + ev(sec.Item1) + "</b></p>";
+        html += "<p style=\"margin:16px 0 4px 0\"><b>" + Esc(sec.Item1) + "</b></p>";
         var lines = sec.Item2.Where(l => l.StartsWith("- ")).ToList();
         // A section becomes a list only when every line starts with "- ". With one plain line
         // among them, every line is a paragraph and the dashes stay.
         if (lines.Count == sec.Item2.Count)
-          sb += "<ul style=\"margin-top:0\">" + string.Concat(lines.Select(
-                    l => "<li>" + ev(l.Substring(2)) + "</li>")) + "</ul>";
+          html += "<ul style=\"margin-top:0\">" + string.Concat(lines.Select(
+                    l => "<li>" + Esc(l.Substring(2)) + "</li>")) + "</ul>";
         else
-          sb += string.Concat(sec.Item2.Select(l => "<p style=\"margin-top:0\">" + ev(l) + "</p>"));
+          html += string.Concat(sec.Item2.Select(l => "<p style=\"margin-top:0\">" + Esc(l) + "</p>"));
       }
       return "<html><body style=\"font-family:Segoe UI,Arial,sans-serif;font-size:14px;line-height:1.5\">"
-             + sb + "</body></html>";
+             + html + "</body></html>";
     }
 
     /// <summary>
@@ -425,7 +424,7 @@ namespace Murmur {
     /// would become "&amp;amp;lt;" and show literally. Quotes are left alone, so results belong in
     /// element text, as NotesHtml uses them.
     /// </summary>
-    internal static string ev(string s) { return (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"); }
+    internal static string Esc(string s) { return (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"); }
 
     // One place that runs anything long: disables the buttons, shows what is happening,
     // and keeps the window usable underneath.
@@ -448,7 +447,7 @@ namespace Murmur {
             : "That didn't work. Please try again in a moment.", "Murmur",
             MessageBoxButtons.OK, MessageBoxIcon.Information);
       } finally {
-        // Cleared before Reload so Show2 enables the buttons again.
+        // Cleared before Reload so ShowMeeting enables the buttons again.
         busy = false;
         // The window may have been closed while the job ran.
         if (!IsDisposed) {
@@ -701,7 +700,7 @@ namespace Murmur {
     }
 
     // Languages the handover can be written into.
-    static readonly (string, string)[] Languages = new[] {
+    static readonly (string, string)[] HandoverLanguages = new[] {
       ("English", "English"), ("Spanish", "Spanish"), ("French", "French"), ("German", "German"),
       ("Dutch", "Dutch"), ("Italian", "Italian"), ("Portuguese", "Portuguese"), ("Russian", "Russian"),
     };
