@@ -186,9 +186,7 @@ static class MeetingAI
     public static string SummaryInstructions(Meeting m)
     {
         var marks = m.Bookmarks.Count == 0 ? "" : MeetingSpec.Fill(MeetingSpec.Text("marks"), new Dictionary<string, string> { ["me"] = Me, ["marksList"] = string.Join(", ", m.Bookmarks.Select(Meeting.Clock)) });
-        return MeetingSpec.Fill(MeetingSpec.Text("summary"), new Dictionary<string, string> { ["me"] = Me, ["recordedAt"] = Day(m.CreatedAt), ["style"] = MeetingSpec.StyleExtra(m.Style ?? "auto"), ["language"] = "English", ["marks"] = a(marks) });
-
-        static string a(string s) => s;
+        return MeetingSpec.Fill(MeetingSpec.Text("summary"), new Dictionary<string, string> { ["me"] = Me, ["recordedAt"] = Day(m.CreatedAt), ["style"] = MeetingSpec.StyleExtra(m.Style ?? "auto"), ["language"] = "English", ["marks"] = marks });
     }
 
     /// <summary>
