@@ -101,7 +101,7 @@ internal sealed class MeetingRecorder
 
     void OpenPart()
     {
-        part = new FileStream(System.IO.Path.Combine(MeetingsStore.Folder(Meeting.Id), $"part-{partNumber:000}.pcm"),
+        part = new FileStream(Path.Combine(MeetingsStore.Folder(Meeting.Id), $"part-{partNumber:000}.pcm"),
             FileMode.Create, FileAccess.Write, FileShare.Read);
         partBytes = 0;
     }
