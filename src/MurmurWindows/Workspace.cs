@@ -296,14 +296,14 @@ namespace MurmurWindows
                     case "revealApp":
                         System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + Application.ExecutablePath + "\""); break;
                     case "windowsVoiceTyping":
-                        awaitVoiceTyping(); break;
+                        OpenVoiceTyping(); break;
                     case "workspaceSessionEnded": break;
                 }
             }
             catch (Exception error) { Notify("Murmur", error.Message); }
         }
 
-        private async void awaitVoiceTyping()
+        private async void OpenVoiceTyping()
         {
             if (finishing) return;
             if (engine != null) { Stop(); return; }
